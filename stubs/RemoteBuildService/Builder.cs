@@ -25,56 +25,50 @@ namespace RemoteBuildService
             Thread.Sleep(Timeout.Infinite);
         }
 
-        private static bool tryStart()
+        /// <summary>
+        /// Runs the command unless another build or integration is running, in which case it returns
+        /// null; otherwise the command's exit code.
+        /// </summary>
+        private static int? runAlone(String command)
         {
             lock (runLock)
             {
-                bool free = !running;
+                if (running)
+                {
+                    return null;
+                }
                 running = true;
-                return free;
+            }
+            try
+            {
+                return callCmdCommand(command);
+            }
+            finally
+            {
+                running = false;
             }
         }
 
         public bool InvokeBuild(BuildParameter parameter)
         {
-            if (!tryStart())
-            {
-                return false;
-            }
-            try
-            {
-                callCmdCommand(String.Format(ConfigurationManager.AppSettings["buildCommand"], parameter.Username, parameter.CreateRpfFiles));
-            }
-            finally
-            {
-                running = false;
-            }
-            return true;
+            return runAlone(String.Format(ConfigurationManager.AppSettings["buildCommand"], parameter.Username, parameter.CreateRpfFiles)) != null;
         }
 
         public IntegrationResult InvokeIntegration(IntegrationParameter parameter)
         {
             IntegrationResult result = new IntegrationResult();
-            if (!tryStart())
+            int? exitCode = runAlone(String.Format(ConfigurationManager.AppSettings["integrationCommand"], parameter.IntegrationBranchSpec, parameter.Unshelve));
+            if (exitCode == null)
             {
                 result.AlreadyRunning = true;
-                return result;
             }
-            try
+            else if (exitCode != 0)
             {
-                int exitCode = callCmdCommand(String.Format(ConfigurationManager.AppSettings["integrationCommand"], parameter.IntegrationBranchSpec, parameter.Unshelve));
-                if (exitCode != 0)
-                {
-                    result.ErrorMessage = "Integration command exited with code " + exitCode;
-                }
-                else
-                {
-                    result.ChangeListNumber = Interlocked.Increment(ref lastChangeList).ToString();
-                }
+                result.ErrorMessage = "Integration command exited with code " + exitCode;
             }
-            finally
+            else
             {
-                running = false;
+                result.ChangeListNumber = Interlocked.Increment(ref lastChangeList).ToString();
             }
             return result;
         }
