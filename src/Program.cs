@@ -155,7 +155,7 @@ namespace SimpleRemoteBuildClient
                             Console.WriteLine("Invalid change list number received");
                             return;
                         }
-                        RemoteBuildService.Builder.callCmdCommand("p4 -s " + result.ChangeListNumber);
+                        RemoteBuildService.Builder.callCmdCommand("p4 unshelve -s " + result.ChangeListNumber);
                         Console.WriteLine("Changelist " + result.ChangeListNumber + " unshelved");
                     }
                 }

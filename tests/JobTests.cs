@@ -76,7 +76,7 @@ namespace SimpleRemoteBuildClient.Tests
         {
             String output = runAgainstService("-i dev-to-staging -u");
             String changeList = Regex.Match(output, @"Change list (\d+)").Groups[1].Value;
-            Assert.Contains("p4 -s " + changeList + Environment.NewLine + "Changelist " + changeList + " unshelved", output);
+            Assert.Contains("p4 unshelve -s " + changeList + Environment.NewLine + "Changelist " + changeList + " unshelved", output);
         }
 
         [Fact]
