@@ -1,6 +1,5 @@
 using System;
 using RemoteBuildService;
-using System.Security.Cryptography;
 
 namespace SimpleRemoteBuildClient
 {
