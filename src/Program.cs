@@ -30,7 +30,7 @@ namespace SimpleRemoteBuildClient
         {
             String hostname = ConfigurationManager.AppSettings["defaultServiceHost"];
             bool bBuild = false;
-            String changelistSpec = "";
+            String branchSpec = "";
             bool unshelve = false;
             bool rpf = false; 
             CmdLineParser cmdLineParser = new CmdLineParser(args);
@@ -63,20 +63,20 @@ namespace SimpleRemoteBuildClient
             }
             if (cmdLineParser.Arguments.ContainsKey("i"))
             {
-                String changelistSpecified = cmdLineParser.Arguments["i"];
+                String branchSpecSpecified = cmdLineParser.Arguments["i"];
                 // A bare "-i" carries no branchspec, and integration cannot run without one.
-                if (changelistSpecified.Equals("true"))
+                if (branchSpecSpecified.Equals("true"))
                 {
                     Console.WriteLine("No branchspec specified (-help for more info)");
                     return;
                 }
-                changelistSpec = changelistSpecified;
+                branchSpec = branchSpecSpecified;
             }
             // Unshelving acts on the changelist an integration returns, so -u is only accepted
             // together with -i.
             if (cmdLineParser.Arguments.ContainsKey("u"))
             {
-                if (String.IsNullOrEmpty(changelistSpec))
+                if (String.IsNullOrEmpty(branchSpec))
                 {
                     Console.WriteLine("No branchspec integration is specified (-help for more info)");
                     return;
@@ -121,10 +121,10 @@ namespace SimpleRemoteBuildClient
                         return;
                     }
                 }
-                if (!changelistSpec.Equals(""))
+                if (!branchSpec.Equals(""))
                 {
                     IntegrationParameter integrationParms = new IntegrationParameter();
-                    integrationParms.IntegrationBranchSpec = changelistSpec;
+                    integrationParms.IntegrationBranchSpec = branchSpec;
                     integrationParms.Unshelve = unshelve;
                     IntegrationResult result = proxy.InvokeIntegration(integrationParms);
                     if (String.IsNullOrEmpty(result.ChangeListNumber))
@@ -133,7 +133,7 @@ namespace SimpleRemoteBuildClient
                     }
                     else
                     {
-                        Console.WriteLine("Integration of " + changelistSpec + ": Change list " + result.ChangeListNumber);
+                        Console.WriteLine("Integration of " + branchSpec + ": Change list " + result.ChangeListNumber);
                     }
                     // The changelist number is printed before these checks, so a number can appear
                     // even when the result then reports a running integration or an error.
