@@ -114,8 +114,7 @@ namespace SimpleRemoteBuildClient
                     buildParms.CreateRpfFiles = rpf;
                     // A false return means the service refused because a build is already running,
                     // so the integration step is skipped too.
-                    bool isRunning = proxy.InvokeBuild(buildParms);
-                    if (!isRunning)
+                    if (!proxy.InvokeBuild(buildParms))
                     {
                         Console.WriteLine("Build is currently running");
                         return;
