@@ -109,8 +109,8 @@ namespace SimpleRemoteBuildClient
 
                 if (bBuild) 
                 {
-                    RemoteBuildService.BuildParameter buildParms = new RemoteBuildService.BuildParameter();
-                    buildParms.Username = System.Environment.UserName;
+                    BuildParameter buildParms = new BuildParameter();
+                    buildParms.Username = Environment.UserName;
                     buildParms.CreateRpfFiles = rpf;
                     // A false return means the service refused because a build is already running,
                     // so the integration step is skipped too.
@@ -154,7 +154,7 @@ namespace SimpleRemoteBuildClient
                             Console.WriteLine("Invalid change list number received");
                             return;
                         }
-                        RemoteBuildService.Builder.callCmdCommand("p4 unshelve -s " + result.ChangeListNumber);
+                        Builder.callCmdCommand("p4 unshelve -s " + result.ChangeListNumber);
                         Console.WriteLine("Changelist " + result.ChangeListNumber + " unshelved");
                     }
                 }
